@@ -1,0 +1,11 @@
+namespace SollaTra.WindowsWebView2
+{
+    internal static class ApplicationConfiguration
+    {
+        public static void Initialize()
+        {
+            System.Windows.Forms.Application.EnableVisualStyles();
+            System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
+        }
+    }
+}
