@@ -132,7 +132,7 @@ namespace SollaTra.WindowsWebView2
 
                 ConfigureCoreWebView();
 
-                if (forceReload)
+                if (forceReload && webView.CoreWebView2.Source != "about:blank")
                 {
                     webView.CoreWebView2.Reload();
                 }
@@ -180,10 +180,24 @@ namespace SollaTra.WindowsWebView2
             if (Uri.TryCreate(e.Uri, UriKind.Absolute, out var targetUri) && IsExternalScheme(targetUri))
             {
                 e.Cancel = true;
-                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(targetUri.ToString())
+                if (targetUri.IsFile)
                 {
-                    UseShellExecute = true
-                });
+                    // A page opens no local files.
+                    return;
+                }
+
+                try
+                {
+                    System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(targetUri.ToString())
+                    {
+                        UseShellExecute = true
+                    });
+                }
+                catch (System.ComponentModel.Win32Exception)
+                {
+                    // No application handles this scheme.
+                }
+
                 return;
             }
 
@@ -192,6 +206,12 @@ namespace SollaTra.WindowsWebView2
 
         private void HandleNavigationCompleted(object sender, CoreWebView2NavigationCompletedEventArgs e)
         {
+            // A cancelled or replaced navigation leaves the page as it was.
+            if (e.WebErrorStatus == CoreWebView2WebErrorStatus.OperationCanceled)
+            {
+                return;
+            }
+
             if (e.IsSuccess)
             {
                 overlay.Visible = false;

@@ -62,14 +62,23 @@ namespace Microsoft.Web.WebView2.Core
         public bool Cancel { get; set; }
     }
 
+    // The stand-in tells only a cancelled navigation from other failures.
+    public enum CoreWebView2WebErrorStatus
+    {
+        Unknown,
+        OperationCanceled
+    }
+
     public class CoreWebView2NavigationCompletedEventArgs : EventArgs
     {
-        internal CoreWebView2NavigationCompletedEventArgs(bool isSuccess)
+        internal CoreWebView2NavigationCompletedEventArgs(bool isSuccess, CoreWebView2WebErrorStatus webErrorStatus)
         {
             IsSuccess = isSuccess;
+            WebErrorStatus = webErrorStatus;
         }
 
         public bool IsSuccess { get; }
+        public CoreWebView2WebErrorStatus WebErrorStatus { get; }
     }
 
     public class CoreWebView2NewWindowRequestedEventArgs : EventArgs
@@ -85,7 +94,7 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2
     {
-        private string currentUri;
+        private int navigation;
 
         public event EventHandler<CoreWebView2NavigationStartingEventArgs> NavigationStarting;
         public event EventHandler<CoreWebView2NavigationCompletedEventArgs> NavigationCompleted;
@@ -96,6 +105,9 @@ namespace Microsoft.Web.WebView2.Core
 
         public bool ContainsFullScreenElement { get; private set; }
 
+        // The runtime starts on its empty page.
+        public string Source { get; private set; } = "about:blank";
+
         public void Navigate(string uri)
         {
             var starting = new CoreWebView2NavigationStartingEventArgs(uri);
@@ -105,18 +117,21 @@ namespace Microsoft.Web.WebView2.Core
             }
             finally
             {
-                // As in the runtime, what a handler set on the arguments holds even when it throws afterwards.
+                // As in the runtime, what a handler set on the arguments holds even when it throws afterwards,
+                // and a cancelled navigation also completes, as cancelled.
                 if (!starting.Cancel)
                 {
-                    currentUri = uri;
-                    CompleteNavigationAsync(uri);
+                    Source = uri;
+                    navigation++;
                 }
+
+                CompleteNavigationAsync(uri, starting.Cancel ? -1 : navigation);
             }
         }
 
         public void Reload()
         {
-            Navigate(currentUri);
+            Navigate(Source);
         }
 
         // The page opens a new window; true when a handler took it over.
@@ -135,16 +150,22 @@ namespace Microsoft.Web.WebView2.Core
         }
 
         // Called on the UI thread: the request runs off it and NavigationCompleted comes back to it,
-        // never before Navigate has returned.
-        private async void CompleteNavigationAsync(string uri)
+        // never before Navigate has returned. A navigation that a later one replaced completes as cancelled.
+        private async void CompleteNavigationAsync(string uri, int started)
         {
             await Task.Yield();
-            var isSuccess = await Task.Run(() => Request(uri));
-            NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(isSuccess));
+            var isSuccess = started != -1 && await Task.Run(() => Request(uri));
+            var status = started == navigation ? CoreWebView2WebErrorStatus.Unknown : CoreWebView2WebErrorStatus.OperationCanceled;
+            NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(isSuccess && started == navigation, status));
         }
 
         private static bool Request(string uri)
         {
+            if (uri == "about:blank")
+            {
+                return true;
+            }
+
             try
             {
                 // GetResponse throws for an error status, an unreachable server or a scheme it does not take.

@@ -1,5 +1,4 @@
 using System;
-using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -76,15 +75,19 @@ namespace SollaTra.WindowsWebView2.Tests
         }
 
         [Fact]
-        public void StartFailureShowsItsReasonWithRetry()
+        public void StartFailureShowsItsReasonAndRetryLoadsThePlayer()
         {
             // LocalApplicationData lies under XDG_DATA_HOME; a file there keeps the user data folder from being created.
             var file = Path.GetTempFileName();
-            using (new EnvironmentVariable("XDG_DATA_HOME", file))
+            using (var dataHome = new EnvironmentVariable("XDG_DATA_HOME", file))
             using (var form = Start())
             {
                 Assert.StartsWith("BraleNo TV kon niet starten: ", Status(form).Text);
                 Assert.Equal("Opnieuw proberen", Button(form).Text);
+
+                dataHome.Dispose();
+                Button(form).PerformClick();
+                Assert.Equal(AppConfig.AppUrl, Core(form).Source);
             }
 
             File.Delete(file);
@@ -101,8 +104,7 @@ namespace SollaTra.WindowsWebView2.Tests
                 PumpUntil(() => !Overlay(form).Visible);
                 foreach (var uri in new[] { "mailto:info@example.com", "tel:+31201234567" })
                 {
-                    // Mono cannot shell-execute a URL; what comes before that call is checked.
-                    Assert.Throws<Win32Exception>(() => core.Navigate(uri));
+                    core.Navigate(uri);
                     PumpFor(200);
                     Assert.False(Overlay(form).Visible);
                 }
